@@ -1,0 +1,7 @@
+namespace FENRENOR.Infrastructure.Identity
+{
+    public static class CustomHeaderTypes
+    {
+        public static readonly string PreferedRole = "PreferedRole";
+    }
+}

@@ -1,0 +1,100 @@
+using Microsoft.AspNetCore.Http;
+using System.Security.Claims;
+
+namespace FENRENOR.Infrastructure.Identity;
+
+
+public class PrincipalProvider : IPrincipalProvider
+{
+    private readonly IHttpContextAccessor _httpContextAccessor;
+
+    public PrincipalProvider(IHttpContextAccessor httpContextAccessor)
+    {
+        _httpContextAccessor = httpContextAccessor;
+    }
+
+    private string _preferedRole
+    {
+        get
+        {
+            // The header name matches ignoring case. Several header values come back comma-joined
+            // and so match no single role.
+            var preferedRoleHeader = _httpContextAccessor.HttpContext?.Request.Headers.FirstOrDefault(a => String.Equals(a.Key, CustomHeaderTypes.PreferedRole, StringComparison.InvariantCultureIgnoreCase)).Value;
+            return preferedRoleHeader?.ToString();
+        }
+    }
+    private List<string> _roles
+    {
+        get
+        {
+            // Null without a request user; empty when the user has no role claims.
+            var roles = this.User?.Claims.Where(x => x.Type == (CustomClaimsTypes.Role)).Select(x => x.Value).ToList();
+            return roles;
+        }
+    }
+
+    public ClaimsPrincipal? User { get => _httpContextAccessor.HttpContext?.User; }
+
+    public string? UserName
+    {
+        get
+        {
+            var userName = this.User?.Claims.FirstOrDefault(c => c.Type == CustomClaimsTypes.UserName)?.Value;
+
+            return userName;
+        }
+    }
+    public string? FirstName
+    {
+        get
+        {
+            var firstName = this.User?.Claims.FirstOrDefault(c => c.Type == CustomClaimsTypes.FirstName)?.Value;
+
+            return firstName;
+        }
+    }
+    public string? LastName
+    {
+        get
+        {
+            var lastName = this.User?.Claims.FirstOrDefault(c => c.Type == CustomClaimsTypes.LastName)?.Value;
+
+            return lastName;
+        }
+    }
+
+    //we only send the preferred role if it is given in the request header. Otherwise we send all user roles
+    public List<string>? Roles
+    {
+        get
+        {
+            // The match is exact and case-sensitive. A preferred role the user lacks gives an
+            // empty list, not all roles.
+            if (String.IsNullOrEmpty(_preferedRole))
+                //return all user roles
+                return _roles;
+            else
+                //return only the user roles matching the preferred role
+                return _roles!.Where(r => r == _preferedRole).ToList();
+        }
+    }
+
+    /// <summary>
+    /// Ignores the preferred-role header.
+    /// </summary>
+    public List<string>? AllUserRoles
+    {
+        get
+        {
+            return _roles;
+        }
+    }
+    public string? FullName
+    {
+        get
+        {
+            // Missing names become empty strings, so with no names this is a single space.
+            return FirstName + " " + LastName;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace WellaTec.Logging
+{
+    public interface IIncomingCommunicationLogger
+    {
+        /// <summary>
+        /// Returns the id that LogResponse later uses to link a response to its request.
+        /// </summary>
+        Task<long> LogRequest(string host, string method, string path, string queryString, string ip, string requestBody);
+        Task LogResponse(long id, string username, int statusCode, string responseBody, int durationMs);
+    }
+}
