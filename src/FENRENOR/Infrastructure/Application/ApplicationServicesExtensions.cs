@@ -35,7 +35,7 @@ public static class ApplicationServicesExtensions
 
     public static IServiceCollection AddEmailNotification(this IServiceCollection services)
     {
-        services.AddSingleton<IEmailNotification, EmailNotification>();
+        services.AddSingleton<WellaTec.Notification.Email.IEmailNotification, EmailNotification>();
         return services;
     }
 

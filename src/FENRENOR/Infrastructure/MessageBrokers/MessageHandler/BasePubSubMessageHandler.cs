@@ -92,14 +92,14 @@ public abstract class BasePubSubMessageHandler<T> : BasePubSubMessageHandler whe
     }
 }
 
-internal class AvroSchemaJsonConverter : JsonConverter<Schema>
+internal class AvroSchemaJsonConverter : JsonConverter<Avro.Schema>
 {
-    public override Schema ReadJson(JsonReader reader, Type objectType, Schema existingValue, bool hasExistingValue, JsonSerializer serializer)
+    public override Avro.Schema ReadJson(JsonReader reader, Type objectType, Avro.Schema existingValue, bool hasExistingValue, JsonSerializer serializer)
     {
         return null;
     }
 
-    public override void WriteJson(JsonWriter writer, Schema value, JsonSerializer serializer)
+    public override void WriteJson(JsonWriter writer, Avro.Schema value, JsonSerializer serializer)
     {
 
     }

@@ -3,7 +3,6 @@ using System.Text;
 using System.Xml.Serialization;
 using Microsoft.Extensions.Configuration;
 using PegasusLoggingService.Business.Abstract;
-using PegasusLoggingService.Entities.DTO;
 using FENRENOR.Infrastructure.Logging;
 
 namespace FENRENOR.Infrastructure.Web.Http

@@ -132,7 +132,7 @@ public class GoogleStorageService : IGoogleStorageService
         StorageClient storageClient = await GetStorageClient();
 
         await storageClient.UploadObjectAsync(
-                    bucketName: bucketName,
+                    bucket: bucketName,
                     objectName: fileName,
                     contentType: contentType,
                     source: stream
