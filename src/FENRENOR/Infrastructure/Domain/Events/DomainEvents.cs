@@ -44,7 +44,7 @@ namespace FENRENOR.Infrastructure.Domain.Events
                 dynamic handle = _serviceProvider.GetService(handler);
                 if (handle != null)
                 {
-                    await handle.HandleAsync(domainEvent, cancellationToken);
+                    await handle.HandleAsync((dynamic)domainEvent, cancellationToken);
                 }
             }
         }

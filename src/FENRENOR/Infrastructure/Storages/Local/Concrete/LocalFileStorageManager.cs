@@ -48,8 +48,8 @@ namespace FENRENOR.Infrastructure.Storages.Local.Concrete
         /// <inheritdoc/>
         public Task<byte[]> ReadAsync(IFileEntry fileEntry, string _rootPath, CancellationToken cancellationToken = default)
         {
-            // The path is built from the root and FileLocation only; FileName is not used.
-            var path = Path.Combine(_rootPath, fileEntry.FileLocation);
+            // The path is built from the root, FileLocation and FileName.
+            var path = Path.Combine(_rootPath, fileEntry.FileLocation, fileEntry.FileName);
             return File.ReadAllBytesAsync(path,cancellationToken);
         }
     }
