@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using Avro;
 using Avro.Specific;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using PegasusLoggingService.Business.Abstract;
@@ -63,4 +65,24 @@ public class RecordingLoggerProvider : ILoggerProvider, ILogger
     public IServiceCollection AddTo(IServiceCollection services) => services
         .AddLogging(builder => builder.AddProvider(this))
         .AddSingleton(typeof(ILogService<>), typeof(LogService<>));
+}
+
+/// <summary>
+/// A Kestrel web application on 127.0.0.1, on a free port.
+/// </summary>
+public static class TestWeb
+{
+    public static async Task<WebApplication> StartAsync(Action<WebApplication> configure, Action<IServiceCollection>? services = null)
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Logging.ClearProviders();
+        services?.Invoke(builder.Services);
+        var app = builder.Build();
+        configure(app);
+        await app.StartAsync();
+        return app;
+    }
+
+    public static string Address(this WebApplication app) => app.Urls.First();
 }

@@ -18,7 +18,7 @@ public abstract class BaseSoapRequestObject
 
     public virtual void AppendXmlBody(StringBuilder str, string elementName = null)
     {
-        if (elementName == null)
+        if (string.IsNullOrEmpty(elementName))
         {
             elementName = ElementName;
         }
@@ -122,12 +122,12 @@ public abstract class BaseSoapRequestObject
     {
         var attr = prop.GetCustomAttribute<XmlElementAttribute>();
         // Falls back to the property name when no ElementName is set.
-        return attr?.ElementName ?? prop.Name;
+        return string.IsNullOrEmpty(attr?.ElementName) ? prop.Name : attr.ElementName;
     }
 
     protected static string GetXmlAttributeName(PropertyInfo prop)
     {
         var attr = prop.GetCustomAttribute<XmlAttributeAttribute>();
-        return attr?.AttributeName ?? prop.Name;
+        return string.IsNullOrEmpty(attr?.AttributeName) ? prop.Name : attr.AttributeName;
     }
 }
