@@ -3,6 +3,7 @@ using Avro;
 using Avro.Specific;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using PegasusLoggingService.Business.Abstract;
@@ -68,14 +69,16 @@ public class RecordingLoggerProvider : ILoggerProvider, ILogger
 }
 
 /// <summary>
-/// A Kestrel web application on 127.0.0.1, on a free port.
+/// A web application on Kestrel on 127.0.0.1, on a free port, or on the in-memory test server.
 /// </summary>
 public static class TestWeb
 {
-    public static async Task<WebApplication> StartAsync(Action<WebApplication> configure, Action<IServiceCollection>? services = null)
+    public static async Task<WebApplication> StartAsync(Action<WebApplication> configure, Action<IServiceCollection>? services = null,
+        bool testServer = false)
     {
         var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        if (testServer) builder.WebHost.UseTestServer();
+        else builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Logging.ClearProviders();
         services?.Invoke(builder.Services);
         var app = builder.Build();
