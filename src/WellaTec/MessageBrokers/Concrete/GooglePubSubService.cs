@@ -1,4 +1,5 @@
 using Avro.Specific;
+using Google.Api.Gax;
 using Google.Api.Gax.Grpc;
 using Google.Api.Gax.ResourceNames;
 using Google.Apis.Auth.OAuth2;
@@ -121,7 +122,8 @@ public class GooglePubSubService : IGooglePubSubService
         var builder = new PublisherClientBuilder
         {
             ChannelCredentials = Grpc.Auth.GoogleGrpcCredentials.ToChannelCredentials(credential),
-            TopicName = topicName
+            TopicName = topicName,
+            EmulatorDetection = EmulatorDetection.EmulatorOrProduction
         };
 
         PublisherClient publisher = await builder.BuildAsync();
@@ -142,7 +144,8 @@ public class GooglePubSubService : IGooglePubSubService
             SubscriberClientBuilder builder = new SubscriberClientBuilder
             {
                 ChannelCredentials = Grpc.Auth.GoogleGrpcCredentials.ToChannelCredentials(credential),
-                SubscriptionName = subscriptionName
+                SubscriptionName = subscriptionName,
+                EmulatorDetection = EmulatorDetection.EmulatorOrProduction
             };
             SubscriberClient subscriber = await builder.BuildAsync();
 
@@ -163,7 +166,8 @@ public class GooglePubSubService : IGooglePubSubService
     {
         PublisherServiceApiClientBuilder publisherServiceBuilder = new PublisherServiceApiClientBuilder
         {
-            ChannelCredentials = Grpc.Auth.GoogleGrpcCredentials.ToChannelCredentials(credential)
+            ChannelCredentials = Grpc.Auth.GoogleGrpcCredentials.ToChannelCredentials(credential),
+            EmulatorDetection = EmulatorDetection.EmulatorOrProduction
         };
         PublisherServiceApiClient publisherService = await publisherServiceBuilder.BuildAsync();
 
@@ -180,7 +184,8 @@ public class GooglePubSubService : IGooglePubSubService
     {
         SubscriberServiceApiClientBuilder subscriberServiceApiClientBuilder = new SubscriberServiceApiClientBuilder
         {
-            ChannelCredentials = Grpc.Auth.GoogleGrpcCredentials.ToChannelCredentials(credential)
+            ChannelCredentials = Grpc.Auth.GoogleGrpcCredentials.ToChannelCredentials(credential),
+            EmulatorDetection = EmulatorDetection.EmulatorOrProduction
         };
         SubscriberServiceApiClient subscriberService = await subscriberServiceApiClientBuilder.BuildAsync();
 

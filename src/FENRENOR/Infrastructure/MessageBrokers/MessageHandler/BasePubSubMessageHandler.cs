@@ -101,7 +101,7 @@ internal class AvroSchemaJsonConverter : JsonConverter<Avro.Schema>
 
     public override void WriteJson(JsonWriter writer, Avro.Schema value, JsonSerializer serializer)
     {
-
+        writer.WriteNull();
     }
 
     public static AvroSchemaJsonConverter Instance = new AvroSchemaJsonConverter();

@@ -42,6 +42,7 @@ public static class PubSubSubscriber
 
         async Task BackgroundThreadFunction()
         {
+            await pubSubService.Subscribe(topicId, subscriptionId, subscriber.ExecuteOnMessageReceived, acknowledgeDeadlineSecs, maxDeliveryAttempts);
         }
     }
 }

@@ -74,6 +74,7 @@ public class GoogleStorageService : IGoogleStorageService
         // size.
         await using MemoryStream stream = new MemoryStream();
         await file.CopyToAsync(stream);
+        stream.Position = 0;
 
         await UploadFile(bucketName, stream, fileName, file.ContentType);
     }
