@@ -8,10 +8,7 @@ namespace WellaTec.Logging
         Task<long> LogRequest(string host, string method, string path, string queryString, string ip, string requestBody);
         Task LogResponse(long id, string username, int statusCode, string responseBody, int durationMs);
     }
-}
 
-namespace WellaTec.Logging
-{
     /// <summary>
     /// The form whose request id is of type T; default(T) means the request was not logged.
     /// </summary>
