@@ -60,8 +60,8 @@ public abstract class ReportBase : IReportService
 {
 }
 
-// DomainEvents keeps its handlers and provider in static fields, so its tests share one class and
-// never run in parallel with each other.
+// DomainEvents keeps its handlers in a static list, so its tests share one class and never run in
+// parallel with each other.
 public class ApplicationTests
 {
     [Fact]
@@ -80,10 +80,10 @@ public class ApplicationTests
     public void RegisterServices_RegistersEachClassAssignableToTUnderItself()
     {
         var services = new ServiceCollection().RegisterServices<IReportService>(typeof(ApplicationTests).Assembly, ServiceLifetime.Singleton);
+        using var provider = services.BuildServiceProvider();
 
-        Assert.Contains(services, d => d.ServiceType == typeof(DailyReport) && d.Lifetime == ServiceLifetime.Singleton);
-        Assert.Contains(services, d => d.ServiceType == typeof(ReportBase));
-        Assert.DoesNotContain(services, d => d.ServiceType == typeof(IReportService));
+        Assert.Same(provider.GetRequiredService<DailyReport>(), provider.GetRequiredService<DailyReport>());
+        Assert.DoesNotContain(services, d => d.ServiceType == typeof(ReportBase) || d.ServiceType == typeof(IReportService));
     }
 
     [Fact]
@@ -94,6 +94,7 @@ public class ApplicationTests
         using var provider = services.BuildServiceProvider();
         using var scope = provider.CreateScope();
         var domainEvents = scope.ServiceProvider.GetRequiredService<IDomainEvents>();
+        using (var ended = provider.CreateScope()) ended.ServiceProvider.GetRequiredService<IDomainEvents>();
 
         await domainEvents.DispatchAsync(new EntityCreatedEvent<Order, int>(new Order { Id = 1 }, DateTime.UtcNow));
         await domainEvents.DispatchAsync(new EntityDeletedEvent<Order, int>(new Order { Id = 2 }, DateTime.UtcNow));

@@ -1,5 +1,6 @@
 using FENRENOR.Infrastructure.Application;
 using FENRENOR.Infrastructure.Caching;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Backend.Tests;
@@ -10,17 +11,20 @@ public class CachingTests
         .GetRequiredService<IMemoryCacheExtended>();
 
     [Fact]
-    public void GetOrSetWithLock_ComputesOnceThenReadsTheCache()
+    public async Task GetOrSetWithLock_ComputesOnceUntilTheEntryExpires()
     {
         var calls = 0;
+        Func<ICacheEntry, int> load = entry => { entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromMilliseconds(50); return ++calls; };
 
-        var first = _cache.GetOrSetWithLock("rates", _ => ++calls);
-        var second = _cache.GetOrSetWithLock("rates", _ => ++calls);
-
-        Assert.Equal(1, first);
-        Assert.Equal(1, second);
+        var first = _cache.GetOrSetWithLock("rates", load);
+        var second = _cache.GetOrSetWithLock("rates", load);
         Assert.True(_cache.TryGetValue("rates", out int cached));
-        Assert.Equal(1, cached);
+        await Task.Delay(150);
+
+        Assert.Equal((1, 1, 1), (first, second, cached));
+        Assert.Equal(2, _cache.GetOrSetWithLock("rates", load));
+        Assert.Throws<InvalidOperationException>(() => _cache.GetOrSetWithLock<int>("fails", _ => throw new InvalidOperationException()));
+        Assert.Equal(3, _cache.GetOrSetWithLock("fails", load));
     }
 
     [Fact]

@@ -102,9 +102,10 @@ public class EmailTests : IAsyncLifetime
             Attachments = [new EmailAttachment { FileName = "invoice.pdf", ContentType = "application/pdf", Content = new MemoryStream("%PDF-1"u8.ToArray()) }]
         };
 
-        var sent = await sender.SendAsync(email, new WellaTec.Notification.Email.Concrete.SmtpClientOptions { Host = "127.0.0.1", Port = _port, UseTls = true });
+        var sent = await sender.SendAsync(email, new WellaTec.Notification.Email.Concrete.SmtpClientOptions { Host = "127.0.0.1", Port = _port });
 
         var message = Received();
+        await sender.SendAsync(new EmailMessage { From = "shop@mail.example", Tos = ["bob@mail.example"], Subject = "" }, new() { Host = "127.0.0.1", Port = _port, UseTls = true });
         var attachment = (MimePart)message.Attachments.Single();
         using var content = new MemoryStream();
         await attachment.Content.DecodeToAsync(content);
@@ -117,5 +118,6 @@ public class EmailTests : IAsyncLifetime
         Assert.Equal(("Invoice", "<p>Attached</p>"), (message.Subject, message.HtmlBody));
         Assert.Equal(("invoice.pdf", "application/pdf", "%PDF-1"), (attachment.FileName, attachment.ContentType.MimeType, System.Text.Encoding.ASCII.GetString(content.ToArray())));
         Assert.True(log.Contains(LogLevel.Information, "Email sent from 'shop@mail.example' to 'ada@mail.example' with 1 attachments"));
+        Assert.True(log.Contains(LogLevel.Information, "to 'bob@mail.example' with 0 attachments"));
     }
 }

@@ -41,7 +41,7 @@ public class GoogleCloudTests : IAsyncLifetime
         _server = await PubSubServer.StartAsync();
         Environment.SetEnvironmentVariable("PUBSUB_EMULATOR_HOST", _server.Host);
         var services = _log.AddTo(new ServiceCollection()).AddSingleton<StorageClient>(new InMemoryStorageClient());
-        _provider = services.AddGooglePubSubService(ServiceAccount).AddGoogleStorageService(ServiceAccount).BuildServiceProvider();
+        _provider = services.AddGooglePubSubService(ServiceAccount).AddGoogleStorageService(ServiceAccount).BuildServiceProvider(validateScopes: true);
     }
 
     public async Task DisposeAsync()
@@ -84,17 +84,17 @@ public class GoogleCloudTests : IAsyncLifetime
     [Fact]
     public async Task Subscribe_DeliversDecodedRecordsAndRedeliversANack()
     {
-        PubSubSubscriber.Subscribe<SampleHandler>(_provider, "invoices", "invoices-handler");
+        PubSubSubscriber.Subscribe<SampleHandler>(_provider, "invoices", "invoices-handler", maxDeliveryAttempts: 7);
         await WaitFor(() => _server.SubscriptionOf("projects/test-project/subscriptions/invoices-handler") != null);
         await _provider.GetRequiredService<IGooglePubSubService>().PublishMessage("invoices", new SampleRecord { Name = "retry", Count = 1 });
 
         await WaitFor(() => SampleHandler.Received.Count(r => r.Name == "retry") == 2);
         var subscription = _server.SubscriptionOf("projects/test-project/subscriptions/invoices-handler")!;
         Assert.Equal(("projects/test-project/topics/invoices", 30), (subscription.Topic, subscription.AckDeadlineSeconds));
-        Assert.Equal(("projects/test-project/topics/dead-letter", 5), (subscription.DeadLetterPolicy.DeadLetterTopic, subscription.DeadLetterPolicy.MaxDeliveryAttempts));
+        Assert.Equal(("projects/test-project/topics/dead-letter", 7), (subscription.DeadLetterPolicy.DeadLetterTopic, subscription.DeadLetterPolicy.MaxDeliveryAttempts));
         Assert.All(SampleHandler.Received, r => Assert.True(r.HasProvider));
-        Assert.True(_log.Contains(LogLevel.Information, "Attempt: (1/5). data={\"Schema\":null,\"Name\":\"retry\",\"Count\":1}"));
-        await WaitFor(() => _log.Contains(LogLevel.Information, "Attempt: (2/5)."));
+        Assert.True(_log.Contains(LogLevel.Information, "Attempt: (1/7). data={\"Schema\":null,\"Name\":\"retry\",\"Count\":1}"));
+        await WaitFor(() => _log.Contains(LogLevel.Information, "Attempt: (2/7)."));
     }
 
     [Fact]
@@ -121,7 +121,8 @@ public class GoogleCloudTests : IAsyncLifetime
     [Fact]
     public async Task Storage_UploadsDownloadsCopiesAndDeletes()
     {
-        var storage = _provider.GetRequiredService<IGoogleStorageService>();
+        using var scope = _provider.CreateScope();
+        var storage = scope.ServiceProvider.GetRequiredService<IGoogleStorageService>();
         var form = new FormFile(new MemoryStream("a,b"u8.ToArray()), 0, 3, "file", "list.csv") { Headers = new HeaderDictionary(), ContentType = "text/csv" };
 
         await storage.UploadFile("docs", form, "list.csv");

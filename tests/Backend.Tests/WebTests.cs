@@ -92,6 +92,7 @@ public class WebTests
             app.UseAuthorization();
             app.MapControllers();
             app.MapPost("/echo", (HttpRequest request) => new StreamReader(request.Body).ReadToEndAsync());
+            app.MapGet("/fail", string () => throw new InvalidOperationException("fail"));
         }, services =>
         {
             services.AddInfrastructureServices().AddInMemoryCache().AddAuthorizationPolicies(typeof(WebTests).Assembly);
@@ -108,6 +109,9 @@ public class WebTests
         if (preferredRole != null) request.Headers.Add(CustomHeaderTypes.PreferedRole, preferredRole);
         return request;
     }
+
+    private static IApplicationBuilder HandleErrors(IApplicationBuilder app) =>
+        app.UseExceptionHandler(errors => errors.Run(context => context.Response.WriteAsync("handled")));
 
     [Fact]
     public async Task PermissionPolicy_AllowsOnlyRolesHoldingThePermission()
@@ -154,20 +158,22 @@ public class WebTests
     public async Task IncomingLogging_LogsRequestsAndResponses()
     {
         var log = new IncomingLog();
-        await using var app = await Backend(log, pipeline: a => a.UseIncomingCommunicationLogging());
+        await using var app = await Backend(log, pipeline: a => HandleErrors(a).UseIncomingCommunicationLogging());
         var client = app.GetTestClient();
 
         var echo = await client.PostAsync("/echo?id=4", new StringContent("hello"));
         var big = await client.PostAsync("/echo", new StringContent(new string('x', 30_001)));
         await client.PostAsync("/echo", new FormUrlEncodedContent([new("a", "b")]));
+        var failed = await client.GetAsync("/fail");
 
+        Assert.Equal((HttpStatusCode.InternalServerError, "handled"), (failed.StatusCode, await failed.Content.ReadAsStringAsync()));
         Assert.Equal("hello", await echo.Content.ReadAsStringAsync());
         Assert.Equal(30_001, (await big.Content.ReadAsStringAsync()).Length);
         Assert.Equal("localhost POST /echo ?id=4  hello", log.Entries[0]);
         Assert.Equal("1  200 hello True", log.Entries[1]);
         Assert.Equal("localhost POST /echo   Ignored (larger than 30000 bytes)", log.Entries[2]);
         Assert.Equal("localhost POST /echo   Ignored FormContentType", log.Entries[4]);
-        Assert.Equal(6, log.Entries.Count);
+        Assert.Equal(8, log.Entries.Count);
     }
 
     [Fact]
@@ -176,7 +182,7 @@ public class WebTests
         var log = new IncomingLog();
         await using var off = await Backend(log, logIncoming: false, pipeline: a => a.UseIncomingCommunicationLogging());
         await using var noLogger = await Backend(pipeline: a => a.UseIncomingCommunicationLogging<string>());
-        await using var filtered = await Backend(log, pipeline: a => a.UseIncomingCommunicationLogging<string>(c => c.Request.Query.ContainsKey("log")));
+        await using var filtered = await Backend(log, pipeline: a => HandleErrors(a).UseIncomingCommunicationLogging<string>(c => c.Request.Query.ContainsKey("log")));
 
         Assert.Equal("a", await (await off.GetTestClient().PostAsync("/echo", new StringContent("a"))).Content.ReadAsStringAsync());
         Assert.Equal("b", await (await noLogger.GetTestClient().PostAsync("/echo", new StringContent("b"))).Content.ReadAsStringAsync());
@@ -184,6 +190,7 @@ public class WebTests
         await filtered.GetTestClient().SendAsync(Get("ada;;;Accountant").WithUri("/api/v1/invoices?log=1"));
 
         Assert.Equal(new[] { "localhost GET /api/v1/invoices ?log=1  ", "1 ada 200 \"ada||| |Accountant|Accountant\" True" }, log.Entries);
+        Assert.Equal("handled", await (await filtered.GetTestClient().GetAsync("/fail?log=1")).Content.ReadAsStringAsync());
     }
 
     [Fact]

@@ -23,8 +23,8 @@ public static class ApplicationServicesExtensions
 {
     public static IServiceCollection AddInfrastructureServices(this IServiceCollection services)
     {
-        // Scoped, but the handler list in DomainEvents is static, so each new scope replaces the
-        // shared service provider it dispatches through.
+        // Scoped, so each scope's DomainEvents dispatches through that scope's provider; the
+        // handler list is static and shared.
         services.AddScoped<IDomainEvents, DomainEvents>();
         services.AddScoped<IValidatorFactory, ValidatorFactory>();
         services.AddHttpContextAccessor();
@@ -56,7 +56,7 @@ public static class ApplicationServicesExtensions
         // Both GCP services configure the same options type, so each registered delegate runs
         // against the shared GcpServiceAccountOptions instance.
         services.Configure(options);
-        services.AddScoped<IGooglePubSubService, GooglePubSubService>();
+        services.AddSingleton<IGooglePubSubService, GooglePubSubService>();
 
         return services;
     }
@@ -85,16 +85,16 @@ public static class ApplicationServicesExtensions
             q.UseDefaultThreadPool(tp => { tp.MaxConcurrency = 10; });
         });
 
-        // Scoped, so each scope gets its own StdSchedulerFactory instance.
-        services.AddScoped<ISchedulerFactory, StdSchedulerFactory>();
-        services.AddScoped<IJobFactory, JobFactory>();
+        // Singletons, so the scheduler and its job factory outlive any scope.
+        services.AddSingleton<ISchedulerFactory, StdSchedulerFactory>();
+        services.AddSingleton<IJobFactory, JobFactory>();
 
         return services;
     }
 
     /// <summary>
-    /// Registers every non-interface type in the assembly that is assignable to T as itself, using
-    /// the lifetime given. For ServiceLifetime.Scoped, this calls
+    /// Registers every non-interface, non-abstract type in the assembly that is assignable to T as
+    /// itself, using the lifetime given. For ServiceLifetime.Scoped, this calls
     /// AddScoped&lt;TService&gt;(IServiceCollection).
     /// </summary>
     public static IServiceCollection RegisterServices<T>(this IServiceCollection services, Assembly assembly,
@@ -107,9 +107,8 @@ public static class ApplicationServicesExtensions
         {
             Type typeArgument = typeof(T);
 
-            // Abstract classes are not filtered out, so they are registered too.
             var services1 = (from t in assembly.GetTypes() where typeArgument.IsAssignableFrom(t) select t 
-                    into x where x.IsInterface == false select x).ToArray();
+                    into x where x.IsInterface == false && x.IsAbstract == false select x).ToArray();
 
             foreach (var item in services1)
             {

@@ -21,23 +21,33 @@ public class MemoryCacheExtended : IMemoryCacheExtended
         // Only one thread can hold the upgradeable lock, so all GetOrSetWithLock callers are
         // serialized, including cache hits.
         _addRemoveLock.EnterUpgradeableReadLock();
-
-        if (!_memoryCache.TryGetValue(key, out T value))
+        try
         {
-            // The factory runs under the write lock, which blocks other lock users until it
-            // returns; if it throws, the locks are never released.
-            _addRemoveLock.EnterWriteLock();
-            // The entry passed to getData lets the caller inspect or configure it, but the stored
-            // value is written by the Set call below.
-            var cacheEntry = _memoryCache.CreateEntry(key);
-            value = getData.Invoke(cacheEntry);
-            _memoryCache.Set(key, value);
-            _addRemoveLock.ExitWriteLock();
+            if (!_memoryCache.TryGetValue(key, out T value))
+            {
+                // The factory runs under the write lock, which blocks other lock users until it
+                // returns; both locks are released even if it throws.
+                _addRemoveLock.EnterWriteLock();
+                try
+                {
+                    // The entry passed to getData lets the caller configure it, e.g. its expiry;
+                    // disposing it commits the value with those options.
+                    using var cacheEntry = _memoryCache.CreateEntry(key);
+                    value = getData.Invoke(cacheEntry);
+                    cacheEntry.Value = value;
+                }
+                finally
+                {
+                    _addRemoveLock.ExitWriteLock();
+                }
+            }
+
+            return value;
         }
-
-        _addRemoveLock.ExitUpgradeableReadLock();
-
-        return value;
+        finally
+        {
+            _addRemoveLock.ExitUpgradeableReadLock();
+        }
     }
 
     public ICacheEntry CreateEntry(object key)

@@ -15,11 +15,11 @@ namespace FENRENOR.Infrastructure.Domain.Events
     public class DomainEvents : IDomainEvents
     {
         /// <summary>
-        /// Static, so handlers registered at startup are shared by every instance, and the provider
-        /// from the most recently constructed instance is used by all of them.
+        /// Static, so handlers registered at startup are shared by every instance; each instance
+        /// dispatches through its own provider.
         /// </summary>
         private static readonly List<Type> Handlers = new();
-        private static IServiceProvider _serviceProvider;
+        private readonly IServiceProvider _serviceProvider;
 
         public DomainEvents(IServiceProvider serviceProvider)
         {

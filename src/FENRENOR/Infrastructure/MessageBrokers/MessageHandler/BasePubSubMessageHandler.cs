@@ -24,6 +24,11 @@ public abstract class BasePubSubMessageHandler
     public string TopicId { get; internal set; }
     public string SubscriptionId { get; internal set; }
 
+    /// <summary>
+    /// The subscription's maximum delivery attempts, handed on by PubSubSubscriber.Subscribe.
+    /// </summary>
+    internal int MAX_RETRY_LIMIT { get; set; } = 5;
+
 
     public ILogService Logger { get; set; }
 
@@ -37,8 +42,6 @@ public abstract class BasePubSubMessageHandler
 
 public abstract class BasePubSubMessageHandler<T> : BasePubSubMessageHandler where T : ISpecificRecord, new()
 {
-    private readonly int MAX_RETRY_LIMIT = 5;
-
     protected abstract Task<SubscriberClient.Reply> OnMessageReceived(T data, IServiceProvider serviceProvider, CancellationToken cancellationToken);
 
     internal override async Task<SubscriberClient.Reply> ExecuteOnMessageReceived(PubsubMessage message, CancellationToken cancellationToken)

@@ -33,7 +33,8 @@ public static class PubSubSubscriber
             ServiceProvider = serviceProvider,
             Logger = serviceProvider.GetRequiredService<ILogService<T>>(),
             TopicId = topicId,
-            SubscriptionId = subscriptionId
+            SubscriptionId = subscriptionId,
+            MAX_RETRY_LIMIT = maxDeliveryAttempts
         };
 
         var pubSubService = serviceProvider.GetRequiredService<IGooglePubSubService>();

@@ -122,9 +122,11 @@ namespace FENRENOR.Infrastructure.Web.Middleware
                 }
 
                 // Runs even when the logger is off for this request or an exception occurred, so
-                // the client still receives whatever was written.
+                // the client still receives whatever was written; later writes go to the original
+                // stream again.
                 newBody.Seek(0, SeekOrigin.Begin);
                 await newBody.CopyToAsync(originalBody);
+                context.Response.Body = originalBody;
             }
         }
 

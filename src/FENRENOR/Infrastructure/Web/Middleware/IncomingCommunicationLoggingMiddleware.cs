@@ -115,9 +115,11 @@ internal class IncomingCommunicationLoggingMiddleware<T>
                 await logger.LogResponse(logId, principalProvider.UserName, context.Response.StatusCode, responseBody, (int)timer.ElapsedMilliseconds);
             }
 
-            // Reading for the log moves the position, so rewind again before copying.
+            // Reading for the log moves the position, so rewind again before copying, then write
+            // to the original stream again.
             newBody.Seek(0, SeekOrigin.Begin);
             await newBody.CopyToAsync(originalBody);
+            context.Response.Body = originalBody;
         }
     }
 

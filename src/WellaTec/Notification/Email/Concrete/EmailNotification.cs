@@ -79,14 +79,17 @@ public class EmailNotification : IEmailNotification
 
         using SmtpClient smtp = new SmtpClient();
 
-        // SSL takes precedence over TLS. If neither flag is set, ConnectAsync is never called
-        // before authentication or sending.
+        // SSL takes precedence over TLS. If neither flag is set, the connection is not encrypted.
         if (options.UseSsl)
         {
             await smtp.ConnectAsync(options.Host, options.Port, MailKit.Security.SecureSocketOptions.SslOnConnect, cancellationToken);
         } else if (options.UseTls)
         {
             await smtp.ConnectAsync(options.Host, options.Port, MailKit.Security.SecureSocketOptions.Auto, cancellationToken);
+        }
+        else
+        {
+            await smtp.ConnectAsync(options.Host, options.Port, MailKit.Security.SecureSocketOptions.None, cancellationToken);
         }
 
         // Authentication happens outside the try, so its failures are neither logged here nor
@@ -116,7 +119,7 @@ public class EmailNotification : IEmailNotification
         }
 
         _logService.LogInformation(
-            message: $"Email sent from '{emailMessage.From}' to '{string.Join(',', emailMessage.Tos)}' with {emailMessage.Attachments?.Count} attachments");
+            message: $"Email sent from '{emailMessage.From}' to '{string.Join(',', emailMessage.Tos)}' with {emailMessage.Attachments?.Count ?? 0} attachments");
 
         // Failures throw, so a completed call always returns true.
         return true;
