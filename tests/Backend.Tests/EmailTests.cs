@@ -105,7 +105,9 @@ public class EmailTests : IAsyncLifetime
         var sent = await sender.SendAsync(email, new WellaTec.Notification.Email.Concrete.SmtpClientOptions { Host = "127.0.0.1", Port = _port });
 
         var message = Received();
-        await sender.SendAsync(new EmailMessage { From = "shop@mail.example", Tos = ["bob@mail.example"], Subject = "" }, new() { Host = "127.0.0.1", Port = _port, UseTls = true });
+        using var plain = new EmailMessage { From = "shop@mail.example", Tos = ["bob@mail.example"], Subject = "" };
+        await sender.SendAsync(plain, new() { Host = "127.0.0.1", Port = _port });
+        await Assert.ThrowsAsync<NotSupportedException>(() => sender.SendAsync(plain, new() { Host = "127.0.0.1", Port = _port, UseTls = true }));
         var attachment = (MimePart)message.Attachments.Single();
         using var content = new MemoryStream();
         await attachment.Content.DecodeToAsync(content);

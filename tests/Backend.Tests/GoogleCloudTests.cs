@@ -79,6 +79,7 @@ public class GoogleCloudTests : IAsyncLifetime
         Assert.Equal(new[] { "first", "second" }, messages.Select(m => AvroSerializer.Deserialize<SampleRecord>(m.Data.ToByteArray()).Name));
         Assert.True(_log.Contains(LogLevel.Information, $"PubSub message sent. TopicId='orders', Id='{messages[1].MessageId}'"));
         Assert.False(_log.Contains(LogLevel.Error, "Error publishing"));
+        await Assert.ThrowsAnyAsync<ArgumentException>(() => pubSub.PublishMessage("", new SampleRecord()));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using FENRENOR.Infrastructure.OS;
 using FENRENOR.Infrastructure.Security;
 using FENRENOR.Infrastructure.Serialization.Binary;
 using FENRENOR.Infrastructure.Web.Authentication;
+using System.Security.Cryptography;
 
 namespace Backend.Tests;
 
@@ -28,6 +29,8 @@ public class HelperTests
             Assert.NotEqual("secret text ü", cipher);
             Assert.Equal("secret text ü", security.Decrypt(cipher, key));
         }
+        Assert.Throws<CryptographicException>(() => security.Encrypt("secret", "short key"));
+        Assert.Throws<CryptographicException>(() => security.Decrypt("not base64", "0123456789abcdef"));
     }
 
     [Fact]

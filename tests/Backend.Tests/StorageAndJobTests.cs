@@ -54,7 +54,7 @@ public class StorageAndJobTests
     public async Task ScheduleJob_RunsTheJobWithItsDependencies()
     {
         var signal = new JobSignal();
-        using var provider = new ServiceCollection().AddSingleton(signal).AddCronJobServices().BuildServiceProvider(validateScopes: true);
+        using var provider = new ServiceCollection().AddLogging().AddSingleton(signal).AddCronJobServices().BuildServiceProvider(validateScopes: true);
 
         var hourly = CronJobBuilder.Create().StartNow().WithSimpleSchedule(s => s.WithIntervalInHours(1).RepeatForever());
         await CronJobScheduler.ScheduleJob<ReportJob>("report", "nightly", hourly, provider);

@@ -23,7 +23,9 @@ using WellaTec.Logging;
 
 namespace Backend.Tests;
 
-public class ApproveInvoicesPolicy : PolicyBase
+public abstract class InvoicesPolicy : PolicyBase;
+
+public class ApproveInvoicesPolicy : InvoicesPolicy
 {
     public static readonly PermissionRequirement Requirement = new() { Action = "Approve", Feature = "Invoices" };
 

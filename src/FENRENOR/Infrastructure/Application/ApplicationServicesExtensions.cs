@@ -13,6 +13,7 @@ using WellaTec.MessageBrokers.Concrete;
 using WellaTec.Notification.Email.Concrete;
 using WellaTec.Storages.GoogleCloudStorage.Concrete;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Quartz;
 using Quartz.Impl;
 using Quartz.Spi;
@@ -85,8 +86,9 @@ public static class ApplicationServicesExtensions
             q.UseDefaultThreadPool(tp => { tp.MaxConcurrency = 10; });
         });
 
-        // Singletons, so the scheduler and its job factory outlive any scope.
-        services.AddSingleton<ISchedulerFactory, StdSchedulerFactory>();
+        // Singletons, so the scheduler and its job factory outlive any scope. The scheduler factory
+        // that AddQuartz registered with the settings above is kept.
+        services.TryAddSingleton<ISchedulerFactory, StdSchedulerFactory>();
         services.AddSingleton<IJobFactory, JobFactory>();
 
         return services;

@@ -35,7 +35,7 @@ public class SecurityManager : ISecurityManager
         }
         catch (Exception exc)
         {
-            return exc.Message;
+            throw new CryptographicException(exc.Message, exc);
         }
     }
 
@@ -59,7 +59,7 @@ public class SecurityManager : ISecurityManager
         }
         catch (Exception exc)
         {
-            return exc.Message;
+            throw new CryptographicException(exc.Message, exc);
         }
     }
 

@@ -4,6 +4,7 @@ using Google.Api.Gax.Grpc;
 using Google.Api.Gax.ResourceNames;
 using Google.Apis.Auth.OAuth2;
 using Google.Cloud.PubSub.V1;
+using Grpc.Core;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using WellaTec.Application.Options;
@@ -20,15 +21,15 @@ namespace WellaTec.MessageBrokers.Concrete;
 public class GooglePubSubService : IGooglePubSubService
 {
     /// <summary>
-    /// Used for admin list and create calls. It retries any error up to 5 attempts, waiting 10s,
-    /// 20s, 40s, then 60s, since the 1-minute cap stops further growth.
+    /// Used for admin list and create calls. It retries transient errors up to 5 attempts, waiting
+    /// 10s, 20s, 40s, then 60s, since the 1-minute cap stops further growth.
     /// </summary>
     private static readonly CallSettings _retryCallSettings = CallSettings.FromRetry(RetrySettings.FromExponentialBackoff(
         maxAttempts: 5,
         initialBackoff: TimeSpan.FromSeconds(10),
         maxBackoff: TimeSpan.FromMinutes(1),
         backoffMultiplier: 2.0,
-        retryFilter: _ => true));
+        retryFilter: RetrySettings.FilterForStatusCodes(StatusCode.Unavailable, StatusCode.DeadlineExceeded, StatusCode.ResourceExhausted, StatusCode.Aborted)));
 
     /// <summary>
     /// Every subscription created here dead-letters into this single topic in the same project.
@@ -47,15 +48,15 @@ public class GooglePubSubService : IGooglePubSubService
     }
 
     /// <summary>
-    /// Publishing failures are logged and swallowed, so callers cannot tell whether the message was
-    /// sent.
+    /// Publishing failures are logged and thrown to the caller.
     /// </summary>
     public async Task PublishMessage<T>(string topicId, T message) where T : ISpecificRecord, new()
     {
         try
         {
-            // A new publisher client is built, and topic existence checked, on every publish.
-            PublisherClient publisher = await GetPublisherClient(topicId);
+            // A new publisher client is built, and topic existence checked, on every publish; it is
+            // shut down once the message is sent.
+            await using PublisherClient publisher = await GetPublisherClient(topicId);
 
             byte[] data = AvroSerializer.Serialize(message);
             string messageId = await publisher.PublishAsync(data);
@@ -64,12 +65,12 @@ public class GooglePubSubService : IGooglePubSubService
         catch (Exception ex)
         {
             _logService.LogError($"Error publishing PubSub message. TopicId: " + topicId, ex);
+            throw;
         }
     }
 
     /// <summary>
-    /// Retries creation and start every 5 seconds. Because the loop runs while tryCount &lt;= 10,
-    /// it gives up after 11 failed attempts without throwing.
+    /// Retries creation and start every 5 seconds, and throws the error of the 11th failed attempt.
     /// </summary>
     public async Task Subscribe(
         string topicId,
@@ -102,6 +103,11 @@ public class GooglePubSubService : IGooglePubSubService
 
                 _logService.LogError($"Failed to subscribe PubSub subscription '{subscriptionId}' with topic '{topicId}'. Tried {tryCount}/{_subscriptionTryCount}",
                     ex);
+
+                if (tryCount > _subscriptionTryCount)
+                {
+                    throw;
+                }
 
                 await Task.Delay(5000);
             }
@@ -160,7 +166,7 @@ public class GooglePubSubService : IGooglePubSubService
 
     /// <summary>
     /// Lists every topic in the project, then creates this one if absent. Two callers racing can
-    /// both try to create it.
+    /// both try to create it; the one that finds it already created goes on.
     /// </summary>
     private async Task CreateTopicIfNotExist(GoogleCredential credential, TopicName topicName)
     {
@@ -176,7 +182,13 @@ public class GooglePubSubService : IGooglePubSubService
 
         if (topics.All(x => x.TopicName != topicName))
         {
-            await publisherService.CreateTopicAsync(topicName, callSettings: _retryCallSettings);
+            try
+            {
+                await publisherService.CreateTopicAsync(topicName, callSettings: _retryCallSettings);
+            }
+            catch (RpcException ex) when (ex.StatusCode == StatusCode.AlreadyExists)
+            {
+            }
         }
     }
 

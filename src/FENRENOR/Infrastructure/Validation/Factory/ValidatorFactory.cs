@@ -33,9 +33,8 @@ namespace FENRENOR.Infrastructure.Validation.Factory
                 throw new Exception($"Validator {validatorType.Name} does not implement IEntityValidator");
             }
 
-            // K must be a class that the validator derives from; an interface K always fails here,
-            // because IsSubclassOf does not match interfaces.
-            if (!(validatorType.IsSubclassOf(typeof(K))))
+            // K must be the validator's type, a class it derives from or an interface it implements.
+            if (!typeof(K).IsAssignableFrom(validatorType))
             {
                 throw new Exception($"Validator {validatorType.Name} does not implement {typeof(K)}");
             }

@@ -79,13 +79,14 @@ public class EmailNotification : IEmailNotification
 
         using SmtpClient smtp = new SmtpClient();
 
-        // SSL takes precedence over TLS. If neither flag is set, the connection is not encrypted.
+        // SSL takes precedence over TLS. TLS requires STARTTLS, so a server without it makes the
+        // connect throw. If neither flag is set, the connection is not encrypted.
         if (options.UseSsl)
         {
             await smtp.ConnectAsync(options.Host, options.Port, MailKit.Security.SecureSocketOptions.SslOnConnect, cancellationToken);
         } else if (options.UseTls)
         {
-            await smtp.ConnectAsync(options.Host, options.Port, MailKit.Security.SecureSocketOptions.Auto, cancellationToken);
+            await smtp.ConnectAsync(options.Host, options.Port, MailKit.Security.SecureSocketOptions.StartTls, cancellationToken);
         }
         else
         {

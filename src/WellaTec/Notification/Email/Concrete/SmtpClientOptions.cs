@@ -1,8 +1,8 @@
 namespace WellaTec.Notification.Email.Concrete
 {
     /// <summary>
-    /// Connection settings for one SMTP server. UseSsl connects with SSL at once. UseTls lets
-    /// MailKit pick the mode per port.
+    /// Connection settings for one SMTP server. UseSsl connects with SSL at once. UseTls upgrades
+    /// with STARTTLS and fails if the server does not offer it.
     /// </summary>
     public class SmtpClientOptions
     {

@@ -31,7 +31,7 @@ public class SmtpClientEmailNotification : IEmailNotification
     public async Task<bool> SendAsync(IEmailMessage emailMessage, CancellationToken cancellationToken = default)
     {
         // Throws if From is null or not a valid address.
-        var mail = new MailMessage()
+        using var mail = new MailMessage()
         {
             From = new MailAddress(emailMessage.From),
         };
@@ -61,8 +61,9 @@ public class SmtpClientEmailNotification : IEmailNotification
         // Every body is sent as HTML.
         mail.IsBodyHtml = true;
 
-        // A new client is made for each send; settings left null keep the SmtpClient defaults.
-        var smtpClient = _smtpClientFactory.Get(_options.Host);
+        // A new client is made and disposed for each send; settings left null keep the SmtpClient
+        // defaults.
+        using var smtpClient = _smtpClientFactory.Get(_options.Host);
         if (_options.Port.HasValue)
         {
             _smtpClientFactory.SetPort(smtpClient, _options.Port.Value);

@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 
 namespace FENRENOR.Infrastructure.Web.Authorization.Policies;
 
-public class PolicyBase : IPolicy
+public abstract class PolicyBase : IPolicy
 {
     /// <summary>
     /// Set by derived policies in their constructors and read when the policy is registered.

@@ -17,16 +17,15 @@ public static class PolicyServiceCollectionExtensions
     {
         services.Configure<AuthorizationOptions>(options =>
         {
-            // Only types that implement IPolicy directly or through a base class are picked up;
-            // PolicyBase itself is included.
+            // Only non-abstract types that implement IPolicy directly or through a base class are
+            // picked up, so the abstract PolicyBase is skipped.
             var policyTypes = assembly.GetTypes()
-                .Where(t => t.GetInterfaces().Any(i => i == typeof(IPolicy)))
+                .Where(t => !t.IsAbstract && t.GetInterfaces().Any(i => i == typeof(IPolicy)))
                 .ToList();
 
             foreach (var policyType in policyTypes)
             {
-                // Requires a public parameterless constructor. Abstract types would make
-                // CreateInstance throw.
+                // Requires a public parameterless constructor.
                 IPolicy? policy = Activator.CreateInstance(policyType) as IPolicy;
                 // Two types with the same full name would collide here, and AddPolicy keeps the
                 // last one.
