@@ -54,9 +54,9 @@ public static class StringFormatHelper
     /// </summary>
     private static bool TryGetValue(object obj, string key, out object value)
     {
-        string[] splittedKeys = key.Split(new[] { "." }, StringSplitOptions.None);
+        string[] keyParts = key.Split(new[] { "." }, StringSplitOptions.None);
 
-        if (splittedKeys.Length == 1)
+        if (keyParts.Length == 1)
         {
             PropertyInfo? property = obj?.GetType().GetProperty(key, _propertyBindingFlags);
 
@@ -75,7 +75,7 @@ public static class StringFormatHelper
         {
             object current = obj;
 
-            foreach (var item in splittedKeys)
+            foreach (var item in keyParts)
             {
                 PropertyInfo? property = current?.GetType().GetProperty(item, _propertyBindingFlags);
 

@@ -102,19 +102,19 @@ public static class ApplicationServicesExtensions
     public static IServiceCollection RegisterServices<T>(this IServiceCollection services, Assembly assembly,
         ServiceLifetime serviceLifetime)
     {
-        var addScopeMethod = typeof(ServiceCollectionServiceExtensions)
+        var addMethod = typeof(ServiceCollectionServiceExtensions)
             .GetMethods().FirstOrDefault(info => info.Name == $"Add{serviceLifetime}" && info.IsGenericMethod
                 && info.GetGenericArguments().Length == 1 && info.GetParameters().Length == 1);
-        if (addScopeMethod is not null)
+        if (addMethod is not null)
         {
             Type typeArgument = typeof(T);
 
-            var services1 = (from t in assembly.GetTypes() where typeArgument.IsAssignableFrom(t) select t 
+            var implementationTypes = (from t in assembly.GetTypes() where typeArgument.IsAssignableFrom(t) select t 
                     into x where x.IsInterface == false && x.IsAbstract == false select x).ToArray();
 
-            foreach (var item in services1)
+            foreach (var item in implementationTypes)
             {
-                var concreteMethod = addScopeMethod.MakeGenericMethod(item);
+                var concreteMethod = addMethod.MakeGenericMethod(item);
                 concreteMethod.Invoke(services, new object[] { services });
             }
         }

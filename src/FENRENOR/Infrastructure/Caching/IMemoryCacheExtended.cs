@@ -9,5 +9,5 @@ public interface IMemoryCacheExtended
     void Remove(object key);
     bool TryGetValue<TItem>(object key, out TItem value);
     object Set(object key, object value);
-    Task<T?> GetOrSet<T>(string key, Func<Task<T>> getWithoutCache, TimeSpan? cacheDurationSeconds = null) where T : class;
+    Task<T?> GetOrSet<T>(string key, Func<Task<T>> getWithoutCache, TimeSpan? cacheDuration = null) where T : class;
 }

@@ -74,7 +74,7 @@ public class MemoryCacheExtended : IMemoryCacheExtended
     /// No lock is taken here, so concurrent misses on the same key can each call getWithoutCache,
     /// and the last result written wins.
     /// </summary>
-    public async Task<T?> GetOrSet<T>(string key, Func<Task<T>> getWithoutCache, TimeSpan? cacheDurationSeconds = null) where T : class
+    public async Task<T?> GetOrSet<T>(string key, Func<Task<T>> getWithoutCache, TimeSpan? cacheDuration = null) where T : class
     {
         if (_memoryCache.TryGetValue(key, out var cacheEntry))
         {
@@ -83,7 +83,7 @@ public class MemoryCacheExtended : IMemoryCacheExtended
 
         var result = await getWithoutCache();
         var options = new MemoryCacheEntryOptions()
-            .SetAbsoluteExpiration(cacheDurationSeconds ?? TimeSpan.FromHours(24));
+            .SetAbsoluteExpiration(cacheDuration ?? TimeSpan.FromHours(24));
 
         return _memoryCache.Set(key, result, options);
     }

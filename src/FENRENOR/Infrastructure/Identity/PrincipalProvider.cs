@@ -13,17 +13,17 @@ public class PrincipalProvider : IPrincipalProvider
         _httpContextAccessor = httpContextAccessor;
     }
 
-    private string _preferedRole
+    private string PreferredRole
     {
         get
         {
             // The header name matches ignoring case. Several header values come back comma-joined
             // and so match no single role.
-            var preferedRoleHeader = _httpContextAccessor.HttpContext?.Request.Headers.FirstOrDefault(a => String.Equals(a.Key, CustomHeaderTypes.PreferedRole, StringComparison.InvariantCultureIgnoreCase)).Value;
-            return preferedRoleHeader?.ToString();
+            var preferredRoleHeader = _httpContextAccessor.HttpContext?.Request.Headers.FirstOrDefault(a => String.Equals(a.Key, CustomHeaderTypes.PreferedRole, StringComparison.InvariantCultureIgnoreCase)).Value;
+            return preferredRoleHeader?.ToString();
         }
     }
-    private List<string> _roles
+    private List<string> UserRoles
     {
         get
         {
@@ -70,12 +70,12 @@ public class PrincipalProvider : IPrincipalProvider
         {
             // The match is exact and case-sensitive. A preferred role the user lacks gives an
             // empty list, not all roles.
-            if (String.IsNullOrEmpty(_preferedRole))
+            if (String.IsNullOrEmpty(PreferredRole))
                 //return all user roles
-                return _roles;
+                return UserRoles;
             else
                 //return only the user roles matching the preferred role
-                return _roles!.Where(r => r == _preferedRole).ToList();
+                return UserRoles!.Where(r => r == PreferredRole).ToList();
         }
     }
 
@@ -86,7 +86,7 @@ public class PrincipalProvider : IPrincipalProvider
     {
         get
         {
-            return _roles;
+            return UserRoles;
         }
     }
     public string? FullName

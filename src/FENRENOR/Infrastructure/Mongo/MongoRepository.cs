@@ -56,10 +56,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public IQueryable<T> Filter(Expression<Func<T, bool>> predicate, int index, int size)
     {
         var skips = index * size;
-        var query2 = (predicate != null ? Table.AsQueryable().Where(predicate).AsQueryable() : Table.AsQueryable()).AsQueryable();
-        query2 = query2.Sort("CreatedDateTime", true);
-        query2 = skips == 0 ? query2.Take(size) : query2.Skip(skips).Take(size);
-        return query2.AsQueryable();
+        var query = (predicate != null ? Table.AsQueryable().Where(predicate).AsQueryable() : Table.AsQueryable()).AsQueryable();
+        query = query.Sort("CreatedDateTime", true);
+        query = skips == 0 ? query.Take(size) : query.Skip(skips).Take(size);
+        return query.AsQueryable();
     }
 
     /// <summary>

@@ -96,8 +96,8 @@ public class SecurityManager : ISecurityManager
 
         for (int i = chars.Count; i < requiredLength || chars.Distinct().Count() < requiredUniqueChars; i++)
         {
-            string rcs = randomChars[NextRandom(0, randomChars.Length)];
-            chars.Insert(NextRandom(0, chars.Count), rcs[NextRandom(0, rcs.Length)]);
+            string randomCharSet = randomChars[NextRandom(0, randomChars.Length)];
+            chars.Insert(NextRandom(0, chars.Count), randomCharSet[NextRandom(0, randomCharSet.Length)]);
         }
 
         return new string(chars.ToArray());

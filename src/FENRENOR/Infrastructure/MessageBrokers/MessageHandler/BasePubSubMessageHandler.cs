@@ -27,7 +27,7 @@ public abstract class BasePubSubMessageHandler
     /// <summary>
     /// The subscription's maximum delivery attempts, handed on by PubSubSubscriber.Subscribe.
     /// </summary>
-    internal int MAX_RETRY_LIMIT { get; set; } = 5;
+    internal int MaxRetryLimit { get; set; } = 5;
 
 
     public ILogService Logger { get; set; }
@@ -48,9 +48,9 @@ public abstract class BasePubSubMessageHandler<T> : BasePubSubMessageHandler whe
     {
         T data;
         var deliveryAttempt = message.GetDeliveryAttempt();
-        if (deliveryAttempt != null && deliveryAttempt.Value > MAX_RETRY_LIMIT)
+        if (deliveryAttempt != null && deliveryAttempt.Value > MaxRetryLimit)
         {
-            Logger.LogError($"Maximum attempts ({MAX_RETRY_LIMIT}) have been executed for this job (Topic: {TopicId}) (Subscription: {SubscriptionId}), ignoring message {message.MessageId}");
+            Logger.LogError($"Maximum attempts ({MaxRetryLimit}) have been executed for this job (Topic: {TopicId}) (Subscription: {SubscriptionId}), ignoring message {message.MessageId}");
             return SubscriberClient.Reply.Ack;
         }
 
@@ -79,7 +79,7 @@ public abstract class BasePubSubMessageHandler<T> : BasePubSubMessageHandler whe
         }
         catch { }
 
-        Logger.LogInformation($"Received PubSub message '{message.MessageId}' with topic '{TopicId}' to subscription '{SubscriptionId}'. Attempt: ({deliveryAttempt.GetValueOrDefault()}/{MAX_RETRY_LIMIT})."
+        Logger.LogInformation($"Received PubSub message '{message.MessageId}' with topic '{TopicId}' to subscription '{SubscriptionId}'. Attempt: ({deliveryAttempt.GetValueOrDefault()}/{MaxRetryLimit})."
             , LogParameter.Custom("data", dataJson));
 
         try

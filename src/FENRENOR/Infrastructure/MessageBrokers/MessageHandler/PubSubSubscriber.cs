@@ -34,7 +34,7 @@ public static class PubSubSubscriber
             Logger = serviceProvider.GetRequiredService<ILogService<T>>(),
             TopicId = topicId,
             SubscriptionId = subscriptionId,
-            MAX_RETRY_LIMIT = maxDeliveryAttempts
+            MaxRetryLimit = maxDeliveryAttempts
         };
 
         var pubSubService = serviceProvider.GetRequiredService<IGooglePubSubService>();

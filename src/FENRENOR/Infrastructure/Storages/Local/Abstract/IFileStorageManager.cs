@@ -16,5 +16,5 @@ public interface IFileStorageManager
     /// <summary>
     /// Reads the bytes of the entry's file under the root path.
     /// </summary>
-    Task<byte[]> ReadAsync(IFileEntry fileEntry, string _rootPath, CancellationToken cancellationToken = default);
+    Task<byte[]> ReadAsync(IFileEntry fileEntry, string rootPath, CancellationToken cancellationToken = default);
 }

@@ -46,10 +46,10 @@ namespace FENRENOR.Infrastructure.Storages.Local.Concrete
         }
 
         /// <inheritdoc/>
-        public Task<byte[]> ReadAsync(IFileEntry fileEntry, string _rootPath, CancellationToken cancellationToken = default)
+        public Task<byte[]> ReadAsync(IFileEntry fileEntry, string rootPath, CancellationToken cancellationToken = default)
         {
             // The path is built from the root, FileLocation and FileName.
-            var path = Path.Combine(_rootPath, fileEntry.FileLocation, fileEntry.FileName);
+            var path = Path.Combine(rootPath, fileEntry.FileLocation, fileEntry.FileName);
             return File.ReadAllBytesAsync(path,cancellationToken);
         }
     }
