@@ -109,8 +109,8 @@ public static class ApplicationServicesExtensions
         {
             Type typeArgument = typeof(T);
 
-            var implementationTypes = (from t in assembly.GetTypes() where typeArgument.IsAssignableFrom(t) select t 
-                    into x where x.IsInterface == false && x.IsAbstract == false select x).ToArray();
+            var implementationTypes = (from t in assembly.GetTypes()
+                where typeArgument.IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract select t).ToArray();
 
             foreach (var item in implementationTypes)
             {

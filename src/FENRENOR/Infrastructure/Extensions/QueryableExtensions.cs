@@ -29,28 +29,28 @@ public static class QueryableExtensions
             case "system.datetime":
                 Expression<Func<T, DateTime>> sortExprDateTime = Expression.Lambda<Func<T, DateTime>>(Expression.Convert(Expression.Property(parameter, sortBy), typeof(DateTime)), parameter);
                 return sortDirection
-                    ? source.AsQueryable().OrderByDescending(sortExprDateTime)
-                    : source.AsQueryable().OrderBy(sortExprDateTime);
+                    ? source.OrderByDescending(sortExprDateTime)
+                    : source.OrderBy(sortExprDateTime);
             case "system.guid":
                 Expression<Func<T, Guid>> sortExprGuid = Expression.Lambda<Func<T, Guid>>(Expression.Convert(Expression.Property(parameter, sortBy), typeof(Guid)), parameter);
                 return sortDirection
-                    ? source.AsQueryable().OrderByDescending(sortExprGuid)
-                    : source.AsQueryable().OrderBy(sortExprGuid);
+                    ? source.OrderByDescending(sortExprGuid)
+                    : source.OrderBy(sortExprGuid);
             case "system.int32":
                 Expression<Func<T, int>> sortExprInt = Expression.Lambda<Func<T, int>>(Expression.Convert(Expression.Property(parameter, sortBy), typeof(int)), parameter);
                 return sortDirection
-                    ? source.AsQueryable().OrderByDescending(sortExprInt)
-                    : source.AsQueryable().OrderBy(sortExprInt);
+                    ? source.OrderByDescending(sortExprInt)
+                    : source.OrderBy(sortExprInt);
             case "system.string":
                 Expression<Func<T, string>> sortExprString = Expression.Lambda<Func<T, string>>(Expression.Convert(Expression.Property(parameter, sortBy), typeof(string)), parameter);
                 return sortDirection
-                    ? source.AsQueryable().OrderByDescending(sortExprString)
-                    : source.AsQueryable().OrderBy(sortExprString);
+                    ? source.OrderByDescending(sortExprString)
+                    : source.OrderBy(sortExprString);
             default:
                 Expression<Func<T, object>> sortExprObject = Expression.Lambda<Func<T, object>>(Expression.Convert(Expression.Property(parameter, sortBy), typeof(object)), parameter);
                 return sortDirection
-                    ? source.AsQueryable().OrderByDescending(sortExprObject)
-                    : source.AsQueryable().OrderBy(sortExprObject);
+                    ? source.OrderByDescending(sortExprObject)
+                    : source.OrderBy(sortExprObject);
         }
     }
 

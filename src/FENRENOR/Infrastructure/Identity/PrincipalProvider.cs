@@ -28,8 +28,7 @@ public class PrincipalProvider : IPrincipalProvider
         get
         {
             // Null without a request user; empty when the user has no role claims.
-            var roles = this.User?.Claims.Where(x => x.Type == (CustomClaimsTypes.Role)).Select(x => x.Value).ToList();
-            return roles;
+            return this.User?.Claims.Where(x => x.Type == CustomClaimsTypes.Role).Select(x => x.Value).ToList();
         }
     }
 
@@ -39,27 +38,21 @@ public class PrincipalProvider : IPrincipalProvider
     {
         get
         {
-            var userName = this.User?.Claims.FirstOrDefault(c => c.Type == CustomClaimsTypes.UserName)?.Value;
-
-            return userName;
+            return this.User?.Claims.FirstOrDefault(c => c.Type == CustomClaimsTypes.UserName)?.Value;
         }
     }
     public string? FirstName
     {
         get
         {
-            var firstName = this.User?.Claims.FirstOrDefault(c => c.Type == CustomClaimsTypes.FirstName)?.Value;
-
-            return firstName;
+            return this.User?.Claims.FirstOrDefault(c => c.Type == CustomClaimsTypes.FirstName)?.Value;
         }
     }
     public string? LastName
     {
         get
         {
-            var lastName = this.User?.Claims.FirstOrDefault(c => c.Type == CustomClaimsTypes.LastName)?.Value;
-
-            return lastName;
+            return this.User?.Claims.FirstOrDefault(c => c.Type == CustomClaimsTypes.LastName)?.Value;
         }
     }
 

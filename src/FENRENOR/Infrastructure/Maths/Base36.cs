@@ -15,7 +15,7 @@ public static class Base36
         var result = new StringBuilder(13);
         do
         {
-            result.Insert(0, CharList[(int)(byte)(input % 36)]);
+            result.Insert(0, CharList[(int)(input % 36)]);
             input /= 36;
         } while (input != 0);
 
@@ -24,9 +24,8 @@ public static class Base36
 
     public static long Decode(string input)
     {
-        var reversed = from c in input.ToUpper().Reverse() select c;
         long result = 0; var pos = 0;
-        foreach (char c in reversed)
+        foreach (char c in input.ToUpper().Reverse())
         {
             result += CharList.IndexOf(c) * (long)Math.Pow(36, pos);
             pos++;

@@ -49,17 +49,16 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
 
     public IQueryable<T> Filter(Expression<Func<T, bool>> predicate)
     {
-        var query = Table.AsQueryable().Where(predicate).AsQueryable();
-        return query;
+        return Table.AsQueryable().Where(predicate);
     }
 
     public IQueryable<T> Filter(Expression<Func<T, bool>> predicate, int index, int size)
     {
         var skips = index * size;
-        var query = (predicate != null ? Table.AsQueryable().Where(predicate).AsQueryable() : Table.AsQueryable()).AsQueryable();
+        var query = predicate != null ? Table.AsQueryable().Where(predicate) : Table.AsQueryable();
         query = query.Sort("CreatedDateTime", true);
         query = skips == 0 ? query.Take(size) : query.Skip(skips).Take(size);
-        return query.AsQueryable();
+        return query;
     }
 
     /// <summary>
@@ -78,17 +77,17 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
         {
             sort = "CreatedDateTime";
             sortDescending = true;
-        };
+        }
 
         var skips = index * size;
         var query = predicate != null
-            ? Table.AsQueryable().Where(predicate).AsQueryable()
-            : Table.AsQueryable().AsQueryable();
+            ? Table.AsQueryable().Where(predicate)
+            : Table.AsQueryable();
         totalCount = query.Count();
         query = query.Sort(sort, sortDescending);
         query = skips == 0 ? query.Take(size): query.Skip(skips).Take(size);
 
-        return query.AsQueryable();
+        return query;
     }
 
 

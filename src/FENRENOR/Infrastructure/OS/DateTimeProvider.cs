@@ -39,8 +39,7 @@ public class DateTimeProvider : IDateTimeProvider
             {
                 var dtu = DateTime.Parse(dt, CultureInfo.InvariantCulture);
 
-                var result = dtu.ToUniversalTime();
-                return result;
+                return dtu.ToUniversalTime();
             }
         }
 

@@ -132,8 +132,7 @@ public class GooglePubSubService : IGooglePubSubService
             EmulatorDetection = EmulatorDetection.EmulatorOrProduction
         };
 
-        PublisherClient publisher = await builder.BuildAsync();
-        return publisher;
+        return await builder.BuildAsync();
     }
 
     private async Task<SubscriberClient> GetSubscriberClient(string topicId, string subscriptionId, int acknowledgeDeadlineSecs, int maxDeliveryAttempts)
@@ -153,9 +152,7 @@ public class GooglePubSubService : IGooglePubSubService
                 SubscriptionName = subscriptionName,
                 EmulatorDetection = EmulatorDetection.EmulatorOrProduction
             };
-            SubscriberClient subscriber = await builder.BuildAsync();
-
-            return subscriber;
+            return await builder.BuildAsync();
         }
         catch (Exception ex)
         {
@@ -233,8 +230,7 @@ public class GooglePubSubService : IGooglePubSubService
     {
         string accountDetails = JsonConvert.SerializeObject(serviceAccountDetails);
 
-        GoogleCredential credential = GoogleCredential.FromJson(accountDetails);
-        return credential;
+        return GoogleCredential.FromJson(accountDetails);
     }
 
     #endregion

@@ -17,7 +17,7 @@ namespace FENRENOR.Infrastructure.Validation.Factory
         {
             Type validatableObjectType = validatableObject.GetType();
 
-            var validatorAttribute = validatableObjectType.GetCustomAttribute(typeof(ValidatorAttribute)) as ValidatorAttribute;
+            var validatorAttribute = validatableObjectType.GetCustomAttribute<ValidatorAttribute>();
 
             if (validatorAttribute==null)
             {

@@ -20,8 +20,7 @@ namespace FENRENOR.Infrastructure.Web.Authentication
         {
             get
             {
-                DateTimeOffset expiresAt = this.ExpiresAt;
-                return expiresAt.AddSeconds(-60).ToUniversalTime() <= DateTime.UtcNow;
+                return ExpiresAt.AddSeconds(-60).ToUniversalTime() <= DateTime.UtcNow;
             }
         }
     }

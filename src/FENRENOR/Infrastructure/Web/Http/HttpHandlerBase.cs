@@ -66,8 +66,7 @@ public abstract class HttpHandlerBase
         // Logging needs both a logger and "LogExternalCommunication" set to true.
         if (_communicationLogger == null || !_configuration.GetValue<bool>("LogExternalCommunication"))
         {
-            var defaultResponse = await _httpClient.SendAsync(httpRequestMessage);
-            return defaultResponse;
+            return await _httpClient.SendAsync(httpRequestMessage);
         }
 
         var timer = new Stopwatch();

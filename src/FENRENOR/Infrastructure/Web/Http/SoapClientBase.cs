@@ -66,9 +66,7 @@ namespace FENRENOR.Infrastructure.Web.Http
 
             using var textReader = new StringReader(soapMessage);
             // Throws InvalidOperationException if the XML does not match TResponse.
-            var objectResponse = (TResponse)xmlSerializer.Deserialize(textReader);
-
-            return objectResponse;
+            return (TResponse)xmlSerializer.Deserialize(textReader);
         }
 
         /// <summary>

@@ -48,13 +48,13 @@ public class SmtpClientEmailNotification : IEmailNotification
             ?.Split(';')
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .ToList()
-            .ForEach(x => mail.CC.Add(x!));
+            .ForEach(x => mail.CC.Add(x));
 
         emailMessage.BCCs
             ?.Split(';')
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .ToList()
-            .ForEach(x => mail.Bcc.Add(x!));
+            .ForEach(x => mail.Bcc.Add(x));
 
         mail.Subject = emailMessage.Subject;
         mail.Body = emailMessage.Body;

@@ -24,8 +24,7 @@ namespace FENRENOR.Infrastructure.Storages.Local.Concrete
             }
 
             // The caller owns the returned stream and must dispose it to release the file handle.
-            var fileStream = File.Create(path);
-            return fileStream;
+            return File.Create(path);
         }
 
         public async Task DeleteAsync(IFileEntry fileEntry, CancellationToken cancellationToken = default)

@@ -44,8 +44,7 @@ public static class PolicyServiceCollectionExtensions
                 .Where(t => t.BaseType != null
                             && t.BaseType.IsGenericType
                             && t.BaseType.GetGenericTypeDefinition() == typeof(AuthorizationHandler<>))
-                .ToList()
-            ;
+                .ToList();
 
         // PermissionRequirementHandler is in this set when the scanned assembly is its own, which
         // registers it a second time.
