@@ -20,7 +20,7 @@ public static class ConfigureServicesCollectionExtensions
         // Only the value "true", in any letter case, turns this on; an unset or other value leaves
         // the default forwarded-header options as they are.
         if (string.Equals(Environment.GetEnvironmentVariable("ASPNETCORE_FORWARDEDHEADERS_ENABLED"),
-       "true", StringComparison.OrdinalIgnoreCase))
+                "true", StringComparison.OrdinalIgnoreCase))
         {
             services.Configure<ForwardedHeadersOptions>(options =>
             {

@@ -18,7 +18,7 @@ public static class EmailNotificationServiceCollectionExtensions
     }
 
     /// <summary>
-    /// Register email notification serivce
+    /// Register email notification service
     /// </summary>
     public static IServiceCollection AddEmailNotification(this IServiceCollection services, EmailOptions options)
     {

@@ -88,9 +88,9 @@ namespace FENRENOR.Infrastructure.Web.Middleware
                 // Rewinds the buffered body so the next handler sees it from the start.
                 context.Request.Body.Position = 0;
 
-                       // Timing starts after the request is logged, so the duration covers only
-                       // the downstream pipeline.
-                       timer.Start();
+                // Timing starts after the request is logged, so the duration covers only the
+                // downstream pipeline.
+                timer.Start();
 
                 await _next(context);
             }
@@ -145,7 +145,7 @@ namespace FENRENOR.Infrastructure.Web.Middleware
             int count;
             do
             {
-                count = sr.ReadBlock(readBuff, 0, 4096);
+                count = sr.ReadBlock(readBuff, 0, readBuff.Length);
                 sw.Write(readBuff, 0, count);
             } while (count > 0);
             return sw.ToString();

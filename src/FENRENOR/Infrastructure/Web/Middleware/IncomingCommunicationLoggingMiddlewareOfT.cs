@@ -135,7 +135,7 @@ internal class IncomingCommunicationLoggingMiddleware<T>
         do
         {
             // ReadBlock returns 0 only at the end of the stream, which ends the loop.
-            readChunkLength = reader.ReadBlock(readChunkBuffer, 0, 4096);
+            readChunkLength = reader.ReadBlock(readChunkBuffer, 0, readChunkBuffer.Length);
             textWriter.Write(readChunkBuffer, 0, readChunkLength);
         } while (readChunkLength > 0);
 

@@ -15,7 +15,7 @@ public class SmtpClientEmailNotification : IEmailNotification
     }
 
     /// <summary>
-    /// Send email use SmtpClient implement
+    /// Sends the email through SmtpClient.
     /// </summary>
     /// <example>
     /// var emailMessage = new EmailMessage()
